@@ -383,4 +383,6 @@ internal sealed class Phrase(Func<string> say)
     /// The delegate runs on every call, so the words follow the language in use at that moment.
     /// </summary>
     public override string ToString() => say();
+
+    public static implicit operator string(Phrase phrase) => phrase.ToString();
 }

@@ -298,7 +298,7 @@ internal static class UpdateChecker
         // apart from "could not run".
         if (exit == null) return new(File.Exists(UpdaterPath)
             ? UpdateCheckOutcome.Failed
-            : UpdateCheckOutcome.NoUpdater, AppInfo.Version, 0);
+            : UpdateCheckOutcome.UpdaterMissing, AppInfo.Version, 0);
 
         // The staged marker is the durable answer for a newer release.
         if (ReadMarker() is { } staged && IsNewer(staged.Version, AppInfo.Version))
@@ -308,7 +308,7 @@ internal static class UpdateChecker
             return new(
                 staged.Declined ? UpdateCheckOutcome.Refused
                     : ApplyFailedFor(staged.Version) ? UpdateCheckOutcome.ApplyFailed
-                        : UpdateCheckOutcome.UpdateStaged,
+                        : UpdateCheckOutcome.Ready,
                 staged.Version, exit.Value);
         }
 

@@ -44,7 +44,7 @@ internal sealed class SshKey
 	{
 		// The server's authorized_keys options restrict this key to one forward: the pty, agent
 		// and X11 are refused, and only the named port may be opened or listened on.
-		var permit = direction == Direction.LocalToRemote
+		var permit = direction == Direction.Forward
 			? $"permitopen=\"localhost:{remotePort}\""     // reaching the server's one port
 			: $"permitlisten=\"{remotePort}\"";            // publishing a port on the server
 		return $"no-pty,no-agent-forwarding,no-X11-forwarding,{permit} {PublicLine}";

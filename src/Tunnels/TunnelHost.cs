@@ -117,10 +117,10 @@ sealed class TunnelHost : IAsyncDisposable
         var connected = statuses.Count(x => x.Status.State == TunnelState.Connected);
         // Any failure outranks reconnecting; for example, 2 of 3 connected with none failed shows
         // Reconnecting.
-        var state = total == 0 ? App.TrayState.Off
-            : statuses.Any(x => x.Status.State == TunnelState.Failed) ? App.TrayState.Failed
-            : connected < total ? App.TrayState.Reconnecting
-            : App.TrayState.Connected;
+        var state = total == 0 ? App.TrayState.Grey
+            : statuses.Any(x => x.Status.State == TunnelState.Failed) ? App.TrayState.Red
+            : connected < total ? App.TrayState.Amber
+            : App.TrayState.Green;
 
         var overall = App.Locale.N("{count}/{total} connected", connected, ("total", total));
         var lines = new List<string> { "pelneNor.us - " + overall };

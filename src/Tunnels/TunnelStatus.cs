@@ -1,14 +1,5 @@
 namespace pelneNor.Tunnels;
 
-enum TunnelState
-{
-    Off,
-    Connecting,
-    Connected,
-    Reconnecting,
-    Failed,
-}
-
 /// <summary>
 /// What a supervised tunnel is doing right now, in a form the tray menu and dialog can render without
 /// knowing anything about Supervisor or ForwardingService.

@@ -82,11 +82,11 @@ internal sealed class ChooserButton : PaintedButton
         // the right. At 96 DPI a 100-pixel button leaves 100 - 24 - 12 = 64 pixels of text.
         int chev = Dpi.Px(this, 12);
         int pad = Dpi.Px(this, 8);
-        Glyphs.Chevron(g, new(Width - pad - chev, (Height - chev) / 2, chev, chev), Theme.Passive, DeviceDpi);
+        Glyphs.Chevron(g, new(Width - pad - chev, (Height - chev) / 2, chev, chev), Theme.Passive, this.DeviceDpi);
 
         // EndEllipsis, so a caption too long for the button is visibly cut short. Locale.Flow mirrors the caption on a system reading right to left.
         TextRenderer.DrawText(g, Text, Font,
-            new(pad, 0, Width - pad * 3 - chev, Height),
+            new Rectangle(pad, 0, Width - pad * 3 - chev, Height),
             Empty || !Enabled ? Theme.Passive : Theme.OnField,
             App.Locale.Flow(TextFormatFlags.Left | TextFormatFlags.VerticalCenter
                             | TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix, Text));

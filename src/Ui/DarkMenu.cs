@@ -27,7 +27,7 @@ internal static class DarkMenu
         {
             // Nothing to do only when a window already exists at the target monitor's DPI.
             // Otherwise it is made or remade below.
-            if (IsHandleCreated && DeviceDpi == Dpi.OfMonitorAt(screen))
+            if (IsHandleCreated && this.DeviceDpi == Dpi.OfMonitorAt(screen))
             {
                 return;
             }

@@ -17,7 +17,7 @@ internal static class Dpi
 
     // The fonts resized for every scale they are met at, kept so a re-layout costs no allocation. Weakly keyed, so a font that
     // is no longer used takes its resized copies with it.
-    private static readonly ConditionalWeakTable<Font, Dictionary<int, Font>> Fonts = [];
+    private static readonly ConditionalWeakTable<Font, Dictionary<int, Font>> Fonts = new();
 
     internal static int Px(this Control c, int logical) => c.LogicalToDeviceUnits(logical);
 

@@ -22,7 +22,7 @@ internal sealed class EntryList : Control {
     Cursor = Cursors.Hand;
     // Repaints only when a note's text has changed since the last paint, so an idle list costs one
     // note read per second and no redraw.
-    _tick.Tick += (_, _) => { if (Visible && !Notes().SequenceEqual(_notes)) Invalidate(); }; // once a second
+    _tick.Tick += (_, _) => { if (Visible && !Enumerable.SequenceEqual(Notes(), _notes)) Invalidate(); }; // once a second
     _tick.Start();
   }
 

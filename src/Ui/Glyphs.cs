@@ -21,4 +21,15 @@ internal static class Glyphs {
 
   internal static void Chevron(Graphics g, Rectangle r, Color ink, int dpi) => Stroke(g, r, ink, dpi, 1.5f, (a, p) =>
     a.DrawLines(p, [new PointF(4, 6), new PointF(8, 10), new PointF(12, 6)]));
+
+  // Three bars: the title bar's menu button.
+  internal static void Menu(Graphics g, Rectangle r, Color ink, int dpi) => Stroke(g, r, ink, dpi, 1.5f, (a, p) => {
+    foreach (var y in new[] { 4f, 8f, 12f }) a.DrawLine(p, 3, y, 13, y);
+  });
+
+  // An ×: the title bar's close button.
+  internal static void Close(Graphics g, Rectangle r, Color ink, int dpi) => Stroke(g, r, ink, dpi, 1.5f, (a, p) => {
+    a.DrawLine(p, 4, 4, 12, 12);
+    a.DrawLine(p, 12, 4, 4, 12);
+  });
 }

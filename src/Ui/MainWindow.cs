@@ -149,7 +149,7 @@ sealed class MainWindow : BorderlessForm
     {
         if (_menu.Visible || Environment.TickCount64 - _menuClosedAt < 250) return;
         _titleBar.SetMenuOpen(true);
-        _menu.Open(_titleBar, new Point(button.Right, button.Bottom + Dpi.Px(this, 2)), flip: ToolStripDropDownDirection.BelowLeft);
+        _menu.Open(_titleBar, new Point(button.Right, button.Bottom + Dpi.Px(this, 2)), direction: ToolStripDropDownDirection.BelowLeft);
     }
 
     /// <summary>The menu's rows, exposed for tests.</summary>
@@ -197,7 +197,7 @@ sealed class MainWindow : BorderlessForm
         {
             // Any state other than Disconnected, including one still connecting, turns the button
             // into "Disconnect all".
-            _disconnects = rows.Any(r => r.Status.State != TunnelState.Disconnected);
+            _disconnects = rows.Any(r => r.Status.State != TunnelState.Off);
             _all.Text = _disconnects ? Locale.T("Disconnect all") : Locale.T("Connect all");
         }
         LayoutFooter();

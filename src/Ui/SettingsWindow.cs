@@ -21,7 +21,7 @@ internal interface IEntryActions
 /// <summary>
 /// Window-wide actions on top of the per-entry ones, including settings and installing an update.
 /// </summary>
-internal interface IWindowActions : IEntryActions
+internal interface IWindowActions : EntryEditor.IEntryActions
 {
     bool AutoEnable { get; }
     void SetAutoEnable(bool on);
