@@ -10,13 +10,18 @@ internal static class Sandbox
 {
     internal static string Folder { get; private set; } = "";
 
-    /// <summary>Before the program reads a folder: ApplicationData and LocalApplicationData follow XDG under Mono.</summary>
+    /// <summary>
+    /// Before the program reads a folder: ApplicationData and LocalApplicationData follow XDG under Mono.
+    /// The program runs from stubs/, as the README starts it, where the stand-ins stand at Windows' paths.
+    /// </summary>
     [ModuleInitializer]
     internal static void Init()
     {
         Folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "pelneNor.Tests", Guid.NewGuid().ToString("N"))).FullName;
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateDirectory(Path.Combine(Folder, "config")).FullName);
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateDirectory(Path.Combine(Folder, "data")).FullName);
+        Environment.SetEnvironmentVariable("TELMERIOUPDATE_FEED", Directory.CreateDirectory(Path.Combine(Folder, "feed")).FullName);
+        Directory.SetCurrentDirectory(Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "..", "stubs"));
     }
 
     /// <summary>Runs the message loop until <paramref name="done"/> holds, failing after <paramref name="seconds"/>.</summary>
