@@ -139,6 +139,9 @@ internal sealed class TrayContext : ApplicationContext, IWindowActions
     {
         await _host.ReplaceAsync(entry);
         Save();
+        // Shown before the editor says "Saved.": a later refresh would take the saved entry for a
+        // change made elsewhere, and clear what it said.
+        Refresh();
     }
 
     public void Connect(string id) => _host.Find(id)?.Start();
