@@ -97,6 +97,7 @@ internal sealed class TrayContext : ApplicationContext, IWindowActions
     internal MainWindow Window => _window;
     internal TunnelHost Host => _host;
     internal string TrayTextForTest => _tray.Text;
+    internal ContextMenuStrip MenuForTest => _tray.ContextMenuStrip!;
 
     // ------------------------------------------------------------------ IWindowActions
 
