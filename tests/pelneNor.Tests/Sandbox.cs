@@ -32,7 +32,29 @@ internal static class Sandbox
         {
             Assert.True(DateTime.UtcNow < until, "timed out");
             Application.DoEvents();
+            (SynchronizationContext.Current as Loop)?.Run();
             Thread.Sleep(10);
         }
+    }
+
+    /// <summary>
+    /// This thread's context while it lasts, as the UI thread's is in the program: what is awaited on it
+    /// comes back to it, in Pump. Mono's WinForms context posts to the first thread that made one.
+    /// </summary>
+    internal sealed class Loop : SynchronizationContext, IDisposable
+    {
+        readonly SynchronizationContext? _was = Current;
+        readonly System.Collections.Concurrent.ConcurrentQueue<(SendOrPostCallback, object?)> _posted = new();
+
+        internal Loop() => SetSynchronizationContext(this);
+
+        public override void Post(SendOrPostCallback d, object? state) => _posted.Enqueue((d, state));
+
+        internal void Run()
+        {
+            while (_posted.TryDequeue(out var posted)) posted.Item1(posted.Item2);
+        }
+
+        public void Dispose() => SetSynchronizationContext(_was);
     }
 }

@@ -182,6 +182,8 @@ public class WindowTests : IDisposable
     [Fact]
     public void ConnectAllAndDisconnectAllFollowTheTunnelsAndTheCount()
     {
+        // As on the program's own thread: what the footer's button awaits comes back on this one.
+        using var loop = new Sandbox.Loop();
         var window = Open(StartTests.Forward(), StartTests.Reverse()).Window;
         Label count = All(window).OfType<Label>().Single(l => l.Text.EndsWith("/0 connected"));
         Assert.Equal("0/0 connected", count.Text);
