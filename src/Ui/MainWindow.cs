@@ -195,7 +195,7 @@ sealed class MainWindow : BorderlessForm
         // While busy, the button keeps its busy text and verb until AllAsync finishes.
         if (_busy is null)
         {
-            // Any state other than Disconnected, including one still connecting, turns the button
+            // Any state other than Off, including one still connecting, turns the button
             // into "Disconnect all".
             _disconnects = rows.Any(r => r.Status.State != TunnelState.Off);
             _all.Text = _disconnects ? Locale.T("Disconnect all") : Locale.T("Connect all");
