@@ -39,14 +39,19 @@ internal static class Sandbox
 
     /// <summary>
     /// This thread's context while it lasts, as the UI thread's is in the program: what is awaited on it
-    /// comes back to it, in Pump. Mono's WinForms context posts to the first thread that made one.
+    /// comes back to it, in Pump. Mono's WinForms context posts to the first thread that made one,
+    /// and each new control puts one in place unless AutoInstall is off.
     /// </summary>
     internal sealed class Loop : SynchronizationContext, IDisposable
     {
         readonly SynchronizationContext? _was = Current;
         readonly System.Collections.Concurrent.ConcurrentQueue<(SendOrPostCallback, object?)> _posted = new();
 
-        internal Loop() => SetSynchronizationContext(this);
+        internal Loop()
+        {
+            WindowsFormsSynchronizationContext.AutoInstall = false;
+            SetSynchronizationContext(this);
+        }
 
         public override void Post(SendOrPostCallback d, object? state) => _posted.Enqueue((d, state));
 
@@ -55,6 +60,10 @@ internal static class Sandbox
             while (_posted.TryDequeue(out var posted)) posted.Item1(posted.Item2);
         }
 
-        public void Dispose() => SetSynchronizationContext(_was);
+        public void Dispose()
+        {
+            WindowsFormsSynchronizationContext.AutoInstall = true;
+            SetSynchronizationContext(_was);
+        }
     }
 }
