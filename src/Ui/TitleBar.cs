@@ -61,9 +61,6 @@ internal sealed class TitleBar : Control
 
     internal event Action? CloseRequested;
 
-    /// <summary>The text the update slot shows now; empty while it is hidden.</summary>
-    internal string UpdateTextForTest => SlotText ?? "";
-
     /// <summary>The small icon after the name that tells how the tunnels are. The caller owns it.</summary>
     internal void SetMark(Icon mark)
     {

@@ -21,27 +21,22 @@ public class PrivateKeyCredential : Credential
 {
     private readonly Func<CancellationToken, ValueTask<IPrivateKeySource>> _load;
 
-    public PrivateKeyCredential(char[] rawKey, string? password = null, string identifier = "[raw key]")
+    // The program's keys have no passphrase, and the name is only the library's label for them.
+    public PrivateKeyCredential(char[] rawKey, string? password, string identifier)
     {
-        Identifier = identifier;
         string pem = new(rawKey);
-        _load = _ => new ValueTask<IPrivateKeySource>(Parse(pem, password));
+        _load = _ => new ValueTask<IPrivateKeySource>(Parse(pem));
     }
 
-    protected PrivateKeyCredential(Func<CancellationToken, ValueTask<Key>> loadKey, string identifier)
-    {
-        Identifier = identifier;
+    protected PrivateKeyCredential(Func<CancellationToken, ValueTask<Key>> loadKey, string identifier) =>
         _load = async cancel => (await loadKey(cancel).ConfigureAwait(false)).Source;
-    }
-
-    public string Identifier { get; }
 
     internal override ValueTask<IPrivateKeySource> LoadAsync(CancellationToken cancellationToken) => _load(cancellationToken);
 
-    private static PrivateKeyFile Parse(string pem, string? password)
+    private static PrivateKeyFile Parse(string pem)
     {
         using var stream = new MemoryStream(Encoding.UTF8.GetBytes(pem));
-        return password is null ? new PrivateKeyFile(stream) : new PrivateKeyFile(stream, password);
+        return new PrivateKeyFile(stream);
     }
 }
 

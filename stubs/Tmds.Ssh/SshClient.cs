@@ -43,13 +43,7 @@ public sealed class SshClient : IDisposable
     public async Task ConnectAsync(CancellationToken cancellationToken = default)
     {
         var info = await ConnectionInfoAsync(cancellationToken).ConfigureAwait(false);
-        Renci.SshNet.SshClient ssh;
-        lock (_gate)
-        {
-            if (_disposed) throw new ObjectDisposedException(nameof(SshClient));
-            if (_ssh is not null) throw new InvalidOperationException("The client is already connected or connecting.");
-            ssh = _ssh = new Renci.SshNet.SshClient(info);
-        }
+        var ssh = _ssh = new Renci.SshNet.SshClient(info);
         ssh.HostKeyReceived += (_, e) => e.CanTrust = Trust(e, cancellationToken);
         ssh.ErrorOccurred += (_, _) => End();
         if (_settings.KeepAliveInterval > TimeSpan.Zero) ssh.KeepAliveInterval = _settings.KeepAliveInterval;
@@ -144,12 +138,7 @@ public sealed class SshClient : IDisposable
     {
         try { await start.ConfigureAwait(false); }
         catch { forward.Dispose(); throw; }
-        lock (_gate)
-        {
-            if (!_disposed) { _forwards.Add(forward); return; }
-        }
-        forward.Dispose();
-        throw new ObjectDisposedException(nameof(SshClient));
+        lock (_gate) _forwards.Add(forward);
     }
 
     // Called from SSH.NET's threads: the token is cancelled elsewhere, so what its listeners do

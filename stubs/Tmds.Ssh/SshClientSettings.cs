@@ -86,16 +86,9 @@ public sealed class PublicKey
 {
     private readonly byte[] _blob;
 
-    internal PublicKey(byte[] blob)
-    {
-        _blob = blob;
-        // The blob starts with the key type as an SSH string: a big-endian length, then the name.
-        int length = blob.Length >= 4 ? blob[0] << 24 | blob[1] << 16 | blob[2] << 8 | blob[3] : -1;
-        if (length < 0 || length > blob.Length - 4) throw new FormatException("The server's host key is malformed.");
-        Type = System.Text.Encoding.ASCII.GetString(blob, 4, length);
-    }
+    internal PublicKey(byte[] blob) => _blob = blob;
 
-    public string Type { get; }
-
-    public override string ToString() => Type + " " + Convert.ToBase64String(_blob);
+    // The blob starts with the key type as an SSH string: a big-endian length, then the name.
+    public override string ToString() =>
+        System.Text.Encoding.ASCII.GetString(_blob, 4, _blob[0] << 24 | _blob[1] << 16 | _blob[2] << 8 | _blob[3]) + " " + Convert.ToBase64String(_blob);
 }

@@ -1,13 +1,10 @@
-/* Stand-in for the few user32.dll functions that src/Ui/Dpi.cs imports, for running under Mono on
+/* Stand-in for the user32.dll functions that src/Ui/Dpi.cs calls, for running under Mono on
    Linux: one screen, drawn at the logical 96 DPI, as Mono's WinForms draws. Built as libuser32.so. */
 #include <stdint.h>
 
 typedef struct { int32_t x, y; } POINT;
 
 uint32_t GetDpiForSystem(void) { return 96; }
-
-/* No metric is known here; Dpi.Metric is asked for none at present. */
-int32_t GetSystemMetricsForDpi(int32_t index, uint32_t dpi) { (void)index; (void)dpi; return 0; }
 
 /* Every point is on the one monitor there is. */
 intptr_t MonitorFromPoint(POINT point, uint32_t flags) { (void)point; (void)flags; return 1; }
