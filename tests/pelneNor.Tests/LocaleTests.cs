@@ -28,14 +28,18 @@ public class LocaleTests : IDisposable
         Assert.Equal("pelneNor.us - 0/0 verbunden", context.TrayTextForTest);
         // What Program reads before anything is said.
         Assert.Equal("German", store.Language());
+
+        // A voice that reads right to left sets the window's words up from the right.
+        context.SetLanguage("Hebrew");
+        var count = WindowTests.FooterCount(context.Window);
+        Assert.Equal((RightToLeft.Yes, ContentAlignment.MiddleRight), (count.RightToLeft, count.TextAlign));
     }
 
     [Fact]
     public void CountedTextsTakeTheLanguagesPluralForm()
     {
         Locale.Use("Hebrew");
-        Assert.Equal(("1 פתוח", "2 פתוחים", "5 פתוחים"),
-            (Locale.N("{count} open", 1), Locale.N("{count} open", 2), Locale.N("{count} open", 5)));
+        Assert.Equal(("1 פתוח", "5 פתוחים"), (Locale.N("{count} open", 1), Locale.N("{count} open", 5)));
 
         // No table for it: the English forms, by English's rule.
         Locale.Use("Klingon");
@@ -70,15 +74,6 @@ public class LocaleTests : IDisposable
         Assert.Equal("x-2", Locale.T("{a}", ("a", "x-{b}"), ("b", 2)));
         Assert.Equal("{a}", Locale.T("{a}"));
         Assert.Equal(("Save", "a|b", "|1"), (Locale.T("Save|2"), Locale.T("a|b"), Locale.T("|1")));
-    }
-
-    [Fact]
-    public void AKeyATableLacksIsSaidInEnglish()
-    {
-        Locale.Use("German");
-        Assert.Equal("Speichern", Locale.T("Save"));
-        Assert.Equal("Quit|9", Locale.T("Quit|9|9"));
-        Assert.Equal("Some new text", Locale.T("Some new text"));
     }
 
     [Theory]

@@ -28,9 +28,9 @@ public class StartTests
         Sandbox.Pump(() => list.NotesForTest.Count == 2);
         Assert.Equal("first.invalid", editor.ServerForTest);
 
-        // Neither can be reached, so both count and neither is connected.
+        // Neither can be reached, so both count and neither is connected; saying why is more than the tray takes.
         context.ConnectAll();
-        Sandbox.Pump(() => context.TrayTextForTest.StartsWith("pelneNor.us - 0/2 connected"));
-        Assert.True(context.TrayTextForTest.Length <= 63);
+        Sandbox.Pump(() => context.Host.Summary().Tooltip is { Length: > 63 } said
+            && said.StartsWith("pelneNor.us - 0/2 connected") && context.TrayTextForTest == said[..62] + "…");
     }
 }

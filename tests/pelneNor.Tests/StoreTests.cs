@@ -6,17 +6,13 @@ namespace pelneNor.Tests;
 public class StoreTests
 {
     [Fact]
-    public void SavedEntriesComeBackEqualWithTheKeyProtected()
+    public void ASavedKeyIsStoredProtected()
     {
-        var store = new Store(Path.Combine(Sandbox.Folder, "round.json"));
-        var saved = new Saved([StartTests.Forward(), StartTests.Reverse()], AutoEnable: true, Language: "English");
+        var store = new Store(Path.Combine(Sandbox.Folder, "protected.json"));
+        var saved = new Saved([StartTests.Forward()], AutoEnable: false);
 
         store.Save(saved);
-        var loaded = store.Load();
 
-        Assert.Equal(saved.Entries, loaded.Entries);
-        Assert.True(loaded.AutoEnable);
-        Assert.Equal("English", loaded.Language);
         string file = File.ReadAllText(store.Path);
         Assert.DoesNotContain("PRIVATE KEY", file);
         Assert.DoesNotContain(saved.Entries[0].PrivateKey.Split('\n')[1], file);

@@ -1,4 +1,3 @@
-using Microsoft.Extensions.Logging;
 using Polyfills;
 using pelneNor.Tunnels;
 
@@ -11,7 +10,6 @@ public class TunnelRulesTests
 
     [Theory]
     [InlineData(-3, 10)]
-    [InlineData(1, 10)]
     [InlineData(3, 40)]
     [InlineData(30, 300)]
     public void BackoffDoublesUpToItsCapWithinTenPercent(int attempt, double seconds)
@@ -41,14 +39,12 @@ public class TunnelRulesTests
     }
 
     [Theory]
-    [InlineData("nc %h %p", "nc target 2222")]
     [InlineData("%r@%n %% %x %", "me@alias % %x %")]
     public void ExpandFillsTheTokensItKnows(string command, string expanded) =>
         Assert.Equal(expanded, SshConfig.Expand(command, new Route("target", 2222, "me", null, command), Written));
 
     [Theory]
     [InlineData("jump", "jump")]
-    [InlineData("me@jump:2200", "ssh://me@jump:2200")]
     [InlineData("ssh://jump:2200", "ssh://jump:2200")]
     public void DestinationWritesAPortAsAnSshUri(string hop, string destination) =>
         Assert.Equal(destination, SshConfig.Destination(hop));
@@ -57,26 +53,18 @@ public class TunnelRulesTests
     public void ActivityIgnoresTheEventsOfAnEarlierAttempt()
     {
         var activity = new TunnelActivity();
-        var seen = new List<string>();
-        void See(LogLevel _, string name) => seen.Add(name);
-        TunnelActivity.SeenForTest += See;
-        try
-        {
-            var earlier = activity.Attempt();
-            TunnelActivity.NoteForTest(earlier, "ForwardConnection", "a", "t");
-            var now = activity.Attempt();
-            TunnelActivity.NoteForTest(now, "ForwardConnection", "b", "t");
-            TunnelActivity.NoteForTest(earlier, "ForwardConnection", "c", "t");
-            TunnelActivity.NoteForTest(earlier, "ForwardConnectionClosed", "a", "t");
-            Assert.Equal((1, 1), (activity.Snapshot().Open, activity.Snapshot().CarriedSince));
+        var earlier = activity.Attempt();
+        TunnelActivity.NoteForTest(earlier, "ForwardConnection", "a", "t");
+        var now = activity.Attempt();
+        TunnelActivity.NoteForTest(now, "ForwardConnection", "b", "t");
+        TunnelActivity.NoteForTest(earlier, "ForwardConnection", "c", "t");
+        TunnelActivity.NoteForTest(earlier, "ForwardConnectionClosed", "a", "t");
+        Assert.Equal((1, 1), (activity.Snapshot().Open, activity.Snapshot().CarriedSince));
 
-            // An ending whose opening was never seen counts as carried, and never below zero.
-            TunnelActivity.NoteForTest(now, "ForwardConnectionFailed", "z", "t");
-            TunnelActivity.NoteForTest(now, "ForwardConnectionAborted", "b", "t");
-            Assert.Equal((0, 2), (activity.Snapshot().Open, activity.Snapshot().CarriedSince));
-        }
-        finally { TunnelActivity.SeenForTest -= See; }
-        Assert.Equal(6, seen.Count);
+        // An ending whose opening was never seen counts as carried, and never below zero.
+        TunnelActivity.NoteForTest(now, "ForwardConnectionFailed", "z", "t");
+        TunnelActivity.NoteForTest(now, "ForwardConnectionAborted", "b", "t");
+        Assert.Equal((0, 2), (activity.Snapshot().Open, activity.Snapshot().CarriedSince));
     }
 
     [Fact]

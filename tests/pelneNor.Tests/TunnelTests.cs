@@ -24,7 +24,7 @@ public class TunnelTests : IDisposable
     }
 
     /// <summary>An entry with the key the program makes for a new one, and the authorized_keys line the program copies for it.</summary>
-    static (Entry Entry, string Authorized) Made(Direction way, int local, int remote, int sshPort, string server = "127.0.0.1", string user = "")
+    internal static (Entry Entry, string Authorized) Made(Direction way, int local, int remote, int sshPort, string server = "127.0.0.1", string user = "")
     {
         string key = SshKey.GenerateEd25519(SshKey.LocalComment);
         var entry = new Entry(server, sshPort, user.Length > 0 ? user : Environment.UserName, way, local, remote, key) { Id = Guid.NewGuid().ToString("N") };
@@ -174,34 +174,6 @@ public class TunnelTests : IDisposable
     }
 
     [Fact]
-    public void AChangedHostKeyFailsUntilTrustedAndThenConnects()
-    {
-        int echo = Echo(), local = Sshd.FreePort();
-        var (entry, authorized) = Made(Direction.Forward, local, echo, 0);
-        var sshd = Server(authorized);
-        var supervisor = Host(entry with { SshPort = sshd.Port });
-        WaitFor(supervisor, TunnelState.Connected);
-        string first = File.ReadAllText(KnownHosts);
-
-        sshd.Kill();
-        sshd.NewHostKey();
-        sshd.Start();
-        _host!.Nudge();
-
-        WaitFor(supervisor, TunnelState.Failed);
-        var change = supervisor.Status.HostKeyChange!;
-        Assert.Equal($"127.0.0.1:{sshd.Port}", change.Host);
-        Assert.NotEqual(change.RememberedFingerprint, change.PresentedFingerprint);
-        Thread.Sleep(1000);
-        Assert.Equal(TunnelState.Failed, supervisor.Status.State);
-
-        _host.TrustAndConnect(supervisor.Entry.Id);
-        WaitFor(supervisor, TunnelState.Connected);
-        Assert.NotEqual(first, File.ReadAllText(KnownHosts));
-        Assert.Single(File.ReadAllLines(KnownHosts));
-    }
-
-    [Fact]
     public void AKeyTheServerRefusesFailsAndIsNotRetried()
     {
         var (entry, _) = Made(Direction.Forward, Sshd.FreePort(), 80, 0);
@@ -265,23 +237,6 @@ public class TunnelTests : IDisposable
         _host!.Nudge();
         WaitFor(supervisor, TunnelState.Connected);
         using (Through(local)) { }
-    }
-
-    [Fact]
-    public async Task DisconnectingTurnsItOffAndFreesTheLocalPort()
-    {
-        int echo = Echo(), local = Sshd.FreePort();
-        var (entry, authorized) = Made(Direction.Forward, local, echo, 0);
-        var sshd = Server(authorized);
-        var supervisor = Host(entry with { SshPort = sshd.Port });
-        WaitFor(supervisor, TunnelState.Connected);
-
-        await supervisor.StopAsync();
-
-        Assert.Equal(TunnelState.Off, supervisor.Status.State);
-        var again = new TcpListener(IPAddress.Loopback, local);
-        again.Start();
-        again.Stop();
     }
 
     [Fact]
