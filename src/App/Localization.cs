@@ -316,9 +316,9 @@ internal static class Locale
                         {
                             Dictionary<string, string> bits = forms.ToDictionary(f => f.Key, f => (string?)f.Value ?? "");
                             table.Forms[key] = bits;
-                            // A plural key also gets a plain text, from "other" or else "many", so
+                            // A plural key with no text of its own gets one from "other" or else "many", so
                             // T on a key that only has forms still finds a word in this voice.
-                            if (bits.TryGetValue("other", out var other) || bits.TryGetValue("many", out other))
+                            if (!table.Texts.ContainsKey(key) && (bits.TryGetValue("other", out var other) || bits.TryGetValue("many", out other)))
                             {
                                 table.Texts[key] = other;
                             }

@@ -42,12 +42,14 @@ internal sealed class SshKey
 	/// channel it exists for.</summary>
 	internal string AuthorizedKeysLine(Direction direction, int remotePort)
 	{
-		// The server's authorized_keys options restrict this key to one forward: the pty, agent
-		// and X11 are refused, and only the named port may be opened or listened on.
+		// The server's authorized_keys options restrict this key to one forward: restrict refuses
+		// the pty, agent, X11, ~/.ssh/rc and every forward, and a command asked for runs /bin/false.
+		// port-forwarding lets the entry's own way back, to the named port only; the other way is
+		// held to port 1, which only root may listen on and nothing serves, as an empty list allows any.
 		var permit = direction == Direction.Forward
-			? $"permitopen=\"localhost:{remotePort}\""     // reaching the server's one port
-			: $"permitlisten=\"{remotePort}\"";            // publishing a port on the server
-		return $"no-pty,no-agent-forwarding,no-X11-forwarding,{permit} {PublicLine}";
+			? $"permitopen=\"localhost:{remotePort}\",permitlisten=\"1\""     // reaching the server's one port
+			: $"permitlisten=\"{remotePort}\",permitopen=\"localhost:1\"";    // publishing a port on the server
+		return $"restrict,port-forwarding,command=\"/bin/false\",{permit} {PublicLine}";
 	}
 
 	internal static string LocalComment => "pelneNor@" + Environment.MachineName;

@@ -56,6 +56,8 @@ internal sealed class DarkTip : ToolTip
     private void OnPopup(object? sender, PopupEventArgs e)
     {
         string? text = _shown ?? GetToolTip(e.AssociatedControl!);
+        // The text is for the one tip it was shown with, which may have timed out by itself.
+        _shown = null;
         // With no text or no control, the size the ToolTip worked out is kept.
         if (!string.IsNullOrEmpty(text) && e.AssociatedControl is { } owner)
         {

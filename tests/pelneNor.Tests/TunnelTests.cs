@@ -81,6 +81,23 @@ public class TunnelTests : IDisposable
         return client;
     }
 
+    /// <summary>What this machine's ssh gets from the server, holding the entry's own key.</summary>
+    (int Code, string Out, string Error) Asked(Entry entry, int sshPort, string options, string command = "", string input = "")
+    {
+        string key = Path.Combine(_folder, "key-" + entry.Id);
+        File.WriteAllText(key, entry.PrivateKey);
+        Process.Start(new ProcessStartInfo("chmod", $"600 {key}") { UseShellExecute = false })!.WaitForExit();
+        using var ssh = Process.Start(new ProcessStartInfo("ssh",
+            $"-F /dev/null -i {key} -p {sshPort} -o BatchMode=yes -o StrictHostKeyChecking=no -o UserKnownHostsFile=/dev/null {options} {Environment.UserName}@127.0.0.1 {command}")
+            { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true })!;
+        ssh.StandardInput.Write(input);
+        ssh.StandardInput.Close();
+        var error = ssh.StandardError.ReadToEndAsync();
+        string said = ssh.StandardOutput.ReadToEnd();
+        ssh.WaitForExit();
+        return (ssh.ExitCode, said, error.Result);
+    }
+
     static void Wait(Func<bool> done, int seconds = 30, Func<string>? said = null)
     {
         var watch = Stopwatch.StartNew();
@@ -108,6 +125,10 @@ public class TunnelTests : IDisposable
         using (Through(local)) { }
         // The first host key is remembered once connected.
         Assert.Contains($"[127.0.0.1]:{sshd.Port} ssh-ed25519 ", File.ReadAllText(KnownHosts));
+        // The copied line holds the key to this one forward: no command runs, and no port is published.
+        var (code, said, _) = Asked(entry, sshd.Port, "", "echo ran");
+        Assert.Equal((1, ""), (code, said));
+        Assert.Contains("remote port forwarding failed", Asked(entry, sshd.Port, $"-o ExitOnForwardFailure=yes -R {Sshd.FreePort()}:127.0.0.1:{echo}", "echo ran").Error);
     }
 
     [Fact]
@@ -120,6 +141,8 @@ public class TunnelTests : IDisposable
 
         WaitFor(supervisor, TunnelState.Connected);
         Wait(() => { try { using (Through(remote)) return true; } catch (Exception e) when (e is SocketException or IOException) { return false; } });
+        // Publishing is all the copied line allows: the key reaches no port on the server's side.
+        Assert.Contains("administratively prohibited", Asked(entry, sshd.Port, $"-W 127.0.0.1:{echo}", input: "hello").Error);
     }
 
     [Fact]

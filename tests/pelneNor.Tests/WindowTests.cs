@@ -162,7 +162,7 @@ public class WindowTests : IDisposable
 
         Editor.TypeForTest("127.0.0.1", "", "", "18081", "9000", Direction.Reverse);
         Editor.CopyForTest();
-        Assert.Equal($"no-pty,no-agent-forwarding,no-X11-forwarding,permitlisten=\"9000\" {SshKey.FromPrivate(entry.PrivateKey).PublicLine}", Clipboard.GetText());
+        Assert.Equal($"restrict,port-forwarding,command=\"/bin/false\",permitlisten=\"9000\",permitopen=\"localhost:1\" {SshKey.FromPrivate(entry.PrivateKey).PublicLine}", Clipboard.GetText());
     }
 
     [Fact]
