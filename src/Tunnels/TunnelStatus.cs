@@ -2,7 +2,7 @@ namespace pelneNor.Tunnels;
 
 /// <summary>
 /// What a supervised tunnel is doing right now, in a form the tray menu and dialog can render without
-/// knowing anything about Supervisor or ForwardingService.
+/// knowing anything about Supervisor or Tunnel.
 /// </summary>
 sealed record TunnelStatus(TunnelState State, int Attempt = 0, App.Phrase? Reason = null)
 {

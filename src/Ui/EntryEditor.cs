@@ -6,7 +6,7 @@ namespace pelneNor.Ui;
 
 /// <summary>
 /// A tunnel's settings, in its own pane beside the list - the place where a tunnel is created and
-/// changed (DESIGN.md §7).
+/// changed.
 ///
 /// The options live here, shown all the time. Every change goes to the store through the
 /// shared <see cref="IEntryActions"/> apply path, so a saved change reaches a running session and
@@ -20,10 +20,9 @@ namespace pelneNor.Ui;
 internal sealed class EntryEditor : Control
 {
 	/// <summary>
-	/// The things the editor can do, answered by <see cref="OverviewForm"/>. An interface rather
-	/// than a reference to the form: every answer meets the store, and the store belongs to the app
-	/// (DESIGN.md §2) - this control keeps no connection state of its own, so a reconnect does not
-	/// make a second one (DESIGN.md §11.6).
+	/// The things the editor can do, answered by <see cref="MainWindow"/>. An interface rather
+	/// than a reference to the form: every answer meets the store, and the store belongs to the app -
+	/// this control keeps no connection state of its own, so a reconnect does not make a second one.
 	/// </summary>
 	internal interface IEntryActions
 	{
@@ -68,14 +67,14 @@ internal sealed class EntryEditor : Control
 	private string _privateKey = "";
 	private bool _loading;
 
-	// A changed host key the user chose to keep refusing (DESIGN.md §9.5). Per entry, so answering
+	// A changed host key the user chose to keep refusing. Per entry, so answering
 	// the entry that was lit does not carry to every entry that shows it. It is dropped as soon as
-	// the entry's state is no longer Failed, so a later failure asks again (DESIGN.md §11.10).
+	// the entry's state is no longer Failed, so a later failure asks again.
 	private string? _keptRefusing;
 
 	// What the line under the options reports - remembered, because it is not what the store says
 	// but the user's answer to what the store said, and a language change must not take the answer
-	// back. Null is the quiet status; a delegate is asked again in the new language (DESIGN.md §3.5).
+	// back. Null is the quiet status; a delegate is asked again in the new language.
 	private Func<string>? _said;
 
 	internal EntryEditor(IEntryActions actions)
@@ -116,18 +115,18 @@ internal sealed class EntryEditor : Control
 		_save.Click += async (_, _) => await SaveAsync();
 		_connect.Click += async (_, _) => await ConnectOrDisconnectAsync();
 		_delete.Click += async (_, _) => await DeleteAsync();
-		_tick.Tick += (_, _) => ShowBanner();                // keeps a reconnect countdown counting (DESIGN.md §3.5 t5)
+		_tick.Tick += (_, _) => ShowBanner();                // keeps a reconnect countdown counting
 		_deleteArmed.Tick += (_, _) => DisarmDelete();
 
 		SayAll();
-		// The pane is built once and outlives the language it was first shown in (DESIGN.md §11.9).
+		// The pane is built once and outlives the language it was first shown in.
 		Locale.Changed += OnLanguage;
 	}
 
 	/// <summary>
 	/// Every caption, button and placeholder, in the language now set. These are set once, on
 	/// construction, and a label keeps no reference to its phrase - so a change of language must go
-	/// over them again (DESIGN.md §12.10).
+	/// over them again.
 	/// </summary>
 	private void SayAll()
 	{
@@ -168,9 +167,9 @@ internal sealed class EntryEditor : Control
 
 	/// <summary>
 	/// Shows an entry's settings, and the state its session is in - the host calls this when the
-	/// selection, the session's state or a saved change moves (DESIGN.md §11.1).
+	/// selection, the session's state or a saved change moves.
 	///
-	/// Must not disturb what someone is typing (DESIGN.md §10.3): the form is rebuilt only when the
+	/// Must not disturb what someone is typing: the form is rebuilt only when the
 	/// entry becomes a different one, or when the entry under the same id was changed from
 	/// elsewhere. A status change only moves the banner and the buttons, which touch no text.
 	/// </summary>
@@ -182,7 +181,7 @@ internal sealed class EntryEditor : Control
 		bool theirs = _saved?.Id != saved.Id;
 
 		// Put the draft of the entry about to be left somewhere before it goes - its latest, read
-		// off the form on the way out rather than captured on every keystroke (DESIGN.md §10.3).
+		// off the form on the way out rather than captured on every keystroke.
 		if (theirs && _saved is not null && TryBuild(out var drafted, out _) && drafted != _saved)
 			_drafts[_saved.Id] = drafted;
 
@@ -195,7 +194,7 @@ internal sealed class EntryEditor : Control
 		if (theirs || rename)
 		{
 			// The form is filled again - from the draft kept for this entry, unless the saved entry
-			// itself changed (DESIGN.md §10.3).
+			// itself changed.
 			Load(_drafts.TryGetValue(saved.Id, out var kept) && !rename ? kept : saved);
 			Say(null);
 			DisarmDelete();
@@ -253,7 +252,7 @@ internal sealed class EntryEditor : Control
 
 	/// <summary>
 	/// The key's plain-language name and its fingerprint - or why there is none. The raw OpenSSH
-	/// text is the file format's, never the user's (DESIGN.md §3.2, §5).
+	/// text is the file format's, never the user's.
 	/// </summary>
 	private void ShowKey()
 	{
@@ -272,7 +271,7 @@ internal sealed class EntryEditor : Control
 
 	/// <summary>
 	/// The entry as the boxes say it, or why it cannot be. A port that is missing altogether is kept
-	/// as 0 - the entry does not connect until it has both (§9.2) - and a wrong one is shown, never
+	/// as 0 - the entry does not connect until it has both - and a wrong one is shown, never
 	/// quietly replaced.
 	/// </summary>
 	private bool TryBuild(out Entry? entry, out Func<string>? problem)
@@ -289,8 +288,8 @@ internal sealed class EntryEditor : Control
 			if (text.Length == 0) return 0;                    // left for later
 			// Only 1 to 65535 is accepted; "0", "70000" or "-1" all fail and return null.
 			if (int.TryParse(text, out int port) && port is > 0 and <= 65535) return port;
-			// Marked as well as said: a wrong number is not kept, so it has to be seen
-			// (DESIGN.md §12.4). Not while the form is being filled in by Load.
+			// Marked as well as said: a wrong number is not kept, so it has to be seen.
+			// Not while the form is being filled in by Load.
 			f.Invalid = !_loading;
 			return null;
 		}
@@ -336,8 +335,8 @@ internal sealed class EntryEditor : Control
 			return;
 		}
 
-		// A connect brings up what is saved - so an edit must not be swallowed
-		// (DESIGN.md §9.3, §12.7). A changed draft is saved first, then connected.
+		// A connect brings up what is saved - so an edit must not be swallowed.
+		// A changed draft is saved first, then connected.
 		if (!TryBuild(out var entry, out var problem)) { Say(problem, error: true); return; }
 		if (!entry!.IsComplete)
 		{
@@ -355,7 +354,7 @@ internal sealed class EntryEditor : Control
 		Say(null);
 	}
 
-	/// <summary>Delete is two presses - the key goes with the entry (§10.3).</summary>
+	/// <summary>Delete is two presses - the key goes with the entry.</summary>
 	private async Task DeleteAsync()
 	{
 		if (_saved is null) return;
@@ -374,7 +373,7 @@ internal sealed class EntryEditor : Control
 		// Disarmed before the await so a third press during deletion arms again rather than
 		// deleting twice.
 		DisarmDelete();
-		_drafts.Remove(_saved.Id);               // gone - nothing left to restore it to (§11.8)
+		_drafts.Remove(_saved.Id);               // gone - nothing left to restore it to
 		await _actions.DeleteAsync(_saved.Id);
 	}
 
@@ -414,7 +413,7 @@ internal sealed class EntryEditor : Control
 	}
 
 	/// <summary>
-	/// Puts the line for the server's authorized_keys on the clipboard (DESIGN.md §3.4, §6.4). The
+	/// Puts the line for the server's authorized_keys on the clipboard. The
 	/// port comes from the fields, not from the entry alone: granting for a port the user has not
 	/// settled on yet would hand out a grant quietly wrong for whichever port turns out to be the
 	/// real one.
@@ -438,9 +437,9 @@ internal sealed class EntryEditor : Control
 
 	/// <summary>
 	/// The one place that decides what the banner says, from the state the entry is in. A Failed
-	/// outcome is not ending a session (DESIGN.md §11.2) - the state is what distinguishes Failed,
+	/// outcome is not ending a session - the state is what distinguishes Failed,
 	/// and this is where it is put into words. A state with nothing to say hides it rather than
-	/// guessing at a number (DESIGN.md §11.5).
+	/// guessing at a number.
 	/// </summary>
 	private void ShowBanner()
 	{
@@ -507,9 +506,9 @@ internal sealed class EntryEditor : Control
 
 	/// <summary>
 	/// What the pane has to say, inside it - a status line means nothing if the word for it is
-	/// somewhere else (DESIGN.md §12.7). The text is a delegate, not a string: the same answer has
+	/// somewhere else. The text is a delegate, not a string: the same answer has
 	/// to be asked again when the language changes, or it stays whatever language it was given
-	/// while everything around it changed (§3.5).
+	/// while everything around it changed.
 	/// </summary>
 	private void Say(Func<string>? text, bool error = false)
 	{
@@ -538,10 +537,10 @@ internal sealed class EntryEditor : Control
 
 		Pair([(_server, _captions[0], 3f), (_sshPort, _captions[1], 1f), (_user, _captions[2], 1.4f)]);
 
-		// One row: where it connects, and whether it runs out or comes in (§3.5).
+		// One row: where it connects, and whether it runs out or comes in.
 		Pair([(_local, _captions[3], 1f), (_direction, _captions[4], 1.4f), (_remote, _captions[5], 1f)]);
 
-		// The key, at full width, with the two ways of replacing it at its right (DESIGN.md §3.4).
+		// The key, at full width, with the two ways of replacing it at its right.
 		_captions[6].SetBounds(pad, y, width, capH);
 		int copyW = _copy.PreferredWidth, pasteW = _paste.PreferredWidth;
 		_copy.SetBounds(pad + width - copyW, y + capH, copyW, fieldH);
@@ -551,13 +550,13 @@ internal sealed class EntryEditor : Control
 		y += capH + fieldH + Dx(12);
 
 		// The activity block, between the key and the buttons: what the tunnel is doing on a live
-		// entry's own connection (DESIGN.md: the entry pane ledger).
+		// entry's own connection.
 		int activityH = Dx(22);
 		_captions[7].SetBounds(pad, y, width, capH);
 		_activity.SetBounds(pad, y + capH, width, activityH);
 		y += capH + activityH + Dx(14);
 
-		// The actions, at the right - Save where the eye lands (DESIGN.md §3.5), then Delete, then
+		// The actions, at the right - Save where the eye lands, then Delete, then
 		// Connect.
 		int x = pad + width;
 		// Laid out right to left, so Save ends up rightmost, Connect leftmost.
@@ -594,7 +593,7 @@ internal sealed class EntryEditor : Control
 		}
 	}
 
-	/// <summary>Types into the boxes as the user would - for the tests' click path to use (DESIGN.md §15).</summary>
+	/// <summary>Types into the boxes as the user would - for the tests' click path to use.</summary>
 	internal void TypeForTest(string server, string sshPort, string user, string local, string remote, Direction way)
 	{
 		_server.Text = server;
