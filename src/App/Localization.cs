@@ -111,7 +111,7 @@ internal static class Locale
     }
 
     /// <summary>Says <paramref name="key"/> in the speaker's voice, or, where that voice has none, in English.</summary>
-    internal static string T(string key, params (string, object?)[] values) => Fill(_table?.Texts.TryGetValue(key, out var in_the_voice) == true ? in_the_voice : EnglishOf(key), values);
+    internal static string T(string key, params (string, object?)[] values) => Fill(_table?.Texts.TryGetValue(key, out var inTheVoice) == true ? inTheVoice : EnglishOf(key), values);
 
     /// <summary>
     /// Says <paramref name="key"/> in the speaker's voice, in the plural form
@@ -124,9 +124,9 @@ internal static class Locale
 
         // Tries the category for the count, then "other"; for a "polish" or "east-slavic" table
         // that has no "other", a category outside its forms falls to the English forms.
-        if (_table is { } table && table.Forms.TryGetValue(key, out var in_the_voice)
-            && (in_the_voice.TryGetValue(Category(table.Language.Plural, count), out var form)
-                || in_the_voice.TryGetValue("other", out form)))
+        if (_table is { } table && table.Forms.TryGetValue(key, out var inTheVoice)
+            && (inTheVoice.TryGetValue(Category(table.Language.Plural, count), out var form)
+                || inTheVoice.TryGetValue("other", out form)))
         {
             return Fill(form, all);
         }

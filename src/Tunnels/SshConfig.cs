@@ -82,13 +82,13 @@ internal static class SshConfig
             // A line is "key value"; a line with no space or starting with one is skipped.
             if (space > 0) values.TryAdd(l[..space], l[(space + 1)..].Trim());
         }
-        Route as_written = AsWritten(entry);
+        Route asWritten = AsWritten(entry);
         // The entry's port wins, then a configured port in 1..65535, then the entry's default;
         // "port abc" or "port 0" falls through.
         int port = entry.SshPort is not 0 ? entry.SshPort
             : int.TryParse(set("port"), out int p) && p is > 0 and <= 65535 ? p
-            : as_written.Port;
-        string user = string.IsNullOrWhiteSpace(entry.User) ? set("user") ?? as_written.User : entry.User;
+            : asWritten.Port;
+        string user = string.IsNullOrWhiteSpace(entry.User) ? set("user") ?? asWritten.User : entry.User;
         // ProxyJump takes precedence over ProxyCommand, so a command is read only when no jump is
         // set.
         string? jump = set("proxyjump"), command = jump is null ? set("proxycommand") : null;

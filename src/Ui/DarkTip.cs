@@ -33,10 +33,10 @@ internal sealed class DarkTip : ToolTip
     {
         // The unbounded size together with SingleLine keeps the text from wrapping, so the width
         // is the whole line.
-        Size text0 = TextRenderer.MeasureText(text, owner.Scaled(TipFont), new(int.MaxValue, int.MaxValue),
+        Size measured = TextRenderer.MeasureText(text, owner.Scaled(TipFont), new(int.MaxValue, int.MaxValue),
                                               App.Locale.Flow(Flags, text));
         // At 96 DPI a 100×15 text gives a 116×25 tip.
-        return new(text0.Width + Dpi.Px(owner, PadX) * 2, text0.Height + Dpi.Px(owner, PadY) * 2);
+        return new(measured.Width + Dpi.Px(owner, PadX) * 2, measured.Height + Dpi.Px(owner, PadY) * 2);
     }
 
     /// <summary>Shows <paramref name="text" /> at a point relative to <paramref name="owner" />.</summary>

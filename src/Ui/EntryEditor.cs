@@ -178,24 +178,24 @@ internal sealed class EntryEditor : Control
 		_activityNow = activity ?? ActivitySnapshot.None;
 		// A first Show has no saved entry, so it counts as a different one and the form is loaded;
 		// a null id never matches a real one.
-		bool theirs = _saved?.Id != saved.Id;
+		bool another = _saved?.Id != saved.Id;
 
 		// Put the draft of the entry about to be left somewhere before it goes - its latest, read
 		// off the form on the way out rather than captured on every keystroke.
-		if (theirs && _saved is not null && TryBuild(out var drafted, out _) && drafted != _saved)
+		if (another && _saved is not null && TryBuild(out var drafted, out _) && drafted != _saved)
 			_drafts[_saved.Id] = drafted;
 
 		// Same id but a different saved entry means it was changed elsewhere; the stored draft is
 		// then older than the store and is skipped on load.
-		bool rename = _saved is not null && !theirs && _saved != saved;
+		bool changed = _saved is not null && !another && _saved != saved;
 		_saved = saved;
 		_status = status;
 
-		if (theirs || rename)
+		if (another || changed)
 		{
 			// The form is filled again - from the draft kept for this entry, unless the saved entry
 			// itself changed.
-			Load(_drafts.TryGetValue(saved.Id, out var kept) && !rename ? kept : saved);
+			Load(_drafts.TryGetValue(saved.Id, out var kept) && !changed ? kept : saved);
 			Say(null);
 			DisarmDelete();
 		}

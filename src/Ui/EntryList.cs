@@ -153,14 +153,14 @@ internal sealed class EntryList : Control {
 
       // The dynamic note from the single per-frame read above: right-aligned and scaled down, so the name and status read at a glance while the note shares the rail.
       var textLeft = dotX + dot + Dpi.Px(this, 8);
-      var nameRight = bounds.Right - textLeft - Dpi.Px(this, 6);
-      var nameWidth = nameRight;
+      var textWidth = bounds.Right - textLeft - Dpi.Px(this, 6);
+      var nameWidth = textWidth;
       var note = _notes[i];
       if (note is not null) {
         var f = Dpi.Scaled(this, Brand.Small);
         // The note takes at most half the text width, and less when it is shorter. The name then
         // gives up that width plus an 8px gap.
-        var budget = Math.Min(nameRight / 2, TextRenderer.MeasureText(g, note, f, Size.Empty, TextFormatFlags.Right | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPrefix).Width);
+        var budget = Math.Min(textWidth / 2, TextRenderer.MeasureText(g, note, f, Size.Empty, TextFormatFlags.Right | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPrefix).Width);
         TextRenderer.DrawText(g, note, f, new Rectangle(bounds.Right - Dpi.Px(this, 6) - budget, bounds.Top + Dpi.Px(this, 3), budget, lineH),
           activity.Open > 0 ? Theme.Text : Theme.Passive, Locale.Flow(TextFormatFlags.Right | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPrefix | TextFormatFlags.EndEllipsis, note));
         nameWidth -= budget + Dpi.Px(this, 8);
@@ -172,7 +172,7 @@ internal sealed class EntryList : Control {
 
       // Second line: the entry's status description.
       var sub = StateInk.Describe(entry, status);
-      TextRenderer.DrawText(g, sub, Dpi.Scaled(this, Brand.Small), new Rectangle(textLeft, bounds.Top + lineH - Dpi.Px(this, 2), nameRight, lineH), Theme.Passive,
+      TextRenderer.DrawText(g, sub, Dpi.Scaled(this, Brand.Small), new Rectangle(textLeft, bounds.Top + lineH - Dpi.Px(this, 2), textWidth, lineH), Theme.Passive,
         Locale.Flow(TextFormatFlags.VerticalCenter | TextFormatFlags.NoPrefix | TextFormatFlags.EndEllipsis, sub));
     }
 
