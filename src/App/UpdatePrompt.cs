@@ -120,9 +120,9 @@ internal static class UpdatePrompt
             return;
         }
         if (owner is null) {
-            MessageBox.Show(message, "pelneNor.us", MessageBoxButtons.OK, icon, MessageBoxDefaultButton.Button1, Locale.BoxOptions);
+            MessageBox.Show(message, AppInfo.Name, MessageBoxButtons.OK, icon, MessageBoxDefaultButton.Button1, Locale.BoxOptions);
         } else {
-            MessageBox.Show(owner, message, "pelneNor.us", MessageBoxButtons.OK, icon, MessageBoxDefaultButton.Button1, Locale.BoxOptions);
+            MessageBox.Show(owner, message, AppInfo.Name, MessageBoxButtons.OK, icon, MessageBoxDefaultButton.Button1, Locale.BoxOptions);
         }
     }
 
@@ -141,7 +141,7 @@ internal static class UpdatePrompt
         case UpdateCheckOutcome.ReadyButDeclined:
             return (Locale.T("pelneNor.us {version} has been downloaded, but installing it was cancelled at the Windows permission prompt.\n\n" +
                                    "pelneNor.us will not ask again for this version. To take it now, install it yourself from {url}",
-                ("version", r.Version!), ("url", "https://downloads.example/pelneNor_Setup.exe")), MessageBoxIcon.Information);
+                ("version", r.Version!), ("url", UpdateChecker.DownloadUrl)), MessageBoxIcon.Information);
         case UpdateCheckOutcome.ApplyFailed:
             return (Locale.T("pelneNor.us {version} was downloaded, but installing it did not complete.\n\n" +
                                    "Installing an update needs Windows administrator permission. On a machine where " +
@@ -150,7 +150,7 @@ internal static class UpdatePrompt
                                    "pelneNor.us will not offer this version again, so it is not going to keep restarting " +
                                    "itself to no effect. To take it now, install it from {url}\n\n" +
                                    "Log: {log}",
-                ("version", r.Version!), ("url", "https://downloads.example/pelneNor_Setup.exe"), ("log", UpdateChecker.UpdaterLogPath)), MessageBoxIcon.Warning);
+                ("version", r.Version!), ("url", UpdateChecker.DownloadUrl), ("log", UpdateChecker.UpdaterLogPath)), MessageBoxIcon.Warning);
         case UpdateCheckOutcome.AlreadyChecking:
             return (Locale.T("A check for updates is already running."), MessageBoxIcon.Information);
         case UpdateCheckOutcome.UpdaterMissing:

@@ -85,8 +85,7 @@ internal sealed class ProxyRelay : IAsyncDisposable
         if (_process.ExitCode is 0) return null;
         string errors;
         lock (_errors) errors = _errors.ToString();
-        int code = _process.ExitCode;
-        string text = SshConfig.LastLine(errors) ?? App.Locale.T("ssh exited with {code}", ("code", code));
+        string text = SshConfig.LastLine(errors) ?? App.Locale.T("ssh exited with {code}", ("code", _process.ExitCode));
         // A refused key or host key meets the same refusal on every retry.
         bool final = text.Contains("Permission denied", StringComparison.OrdinalIgnoreCase)
                      || text.Contains("Host key verification failed", StringComparison.OrdinalIgnoreCase);

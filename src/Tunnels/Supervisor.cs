@@ -123,7 +123,6 @@ internal sealed class Supervisor : IAsyncDisposable
                 // A nudge ends the wait early, and the schedule then begins again rather than
                 // climbing on.
                 if (await WaitAsync(delay, stop).ConfigureAwait(false)) attempt = 0;
-                tunnel = null;
             }
         }
         catch (OperationCanceledException) when (stop.IsCancellationRequested) { }

@@ -144,7 +144,7 @@ internal static class DarkMenu
             // One pixel in from the right and bottom, so the stroke stays inside the strip.
             Rectangle box = new(0, 0, e.ToolStrip.Width - 1, e.ToolStrip.Height - 1);
             e.Graphics.SmoothingMode = SmoothingMode.AntiAlias;
-            using GraphicsPath path = Rounding.Path(box, 4);
+            using GraphicsPath path = Rounding.Path(box, Rounding.MenuRadius);
             using Pen edge = new(ColMenuBorder);
             e.Graphics.DrawPath(edge, path);
         }
@@ -178,7 +178,7 @@ internal static class DarkMenu
             g.SmoothingMode = SmoothingMode.AntiAlias;
 
             // A tick drawn in the highlight colour, its stroke scaled with the menu.
-            using Pen pen = new(Theme.Lit(Theme.Highlight, ColMenu), 1.6f * (e.ToolStrip?.DeviceDpi ?? 96) / 96f);
+            using Pen pen = new(Theme.Lit(Theme.Highlight, ColMenu), 1.6f * (e.ToolStrip?.DeviceDpi ?? Dpi.Logical) / Dpi.Logical);
             // The stroke is 1.6 pixels at 96 DPI and 2.4 at 144, and 96 is assumed when there is
             // no strip. The points are fractions of the check rectangle: down to (0.42, 0.75),
             // then up to (0.8, 0.3).

@@ -318,8 +318,7 @@ internal sealed class EntryEditor : Control
 		_drafts.Remove(entry!.Id);               // written now - nothing left of the draft to keep
 		await _actions.SaveAsync(entry);
 
-		bool usable = entry.IsComplete;
-		Say(usable
+		Say(entry.IsComplete
 			? () => Locale.T("Saved.")
 			: () => Locale.T("Saved. It connects once it has a server and both ports."));
 	}

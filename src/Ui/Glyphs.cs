@@ -9,7 +9,7 @@ internal static class Glyphs {
     // Unit is one sixteenth of the drawn side: half the side, but at least 12px at 96 DPI, and
     // never more than the side. Example: a 20px side at 96 DPI gives max(12, 10) = 12, so the unit
     // is 0.75.
-    var unit = Math.Min((float)side, Math.Max(12f * dpi / 96f, side * 0.50f)) / 16f;
+    var unit = Math.Min(side, Math.Max(12f * dpi / Dpi.Logical, side * 0.50f)) / 16f;
     // Centres the 16-unit square in the bounds before scaling.
     g.TranslateTransform(r.X + ((r.Width - (16 * unit)) / 2), r.Y + ((r.Height - (16 * unit)) / 2));
     g.ScaleTransform(unit, unit);

@@ -34,7 +34,7 @@ sealed class MainWindow : BorderlessForm
     {
         _actions = actions;
         _menu = menu;
-        Text = "pelneNor.us";
+        Text = AppInfo.Name;
         Icon = _icon = AppInfo.LoadIcon();
         BackColor = Brand.Content;
         Font = Dpi.Scaled(this, Brand.Ui);

@@ -14,7 +14,7 @@ namespace pelneNor.Ui;
 /// </remarks>
 internal sealed class TitleBar : Control
 {
-    private const string AppName = "pelneNor.us";
+    private const string AppName = AppInfo.Name;
 
     private enum Part
     {
