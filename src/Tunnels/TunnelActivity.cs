@@ -24,7 +24,7 @@ sealed class TunnelActivity
     // Bumped each time an attempt starts or the session ends. The forwarder of a session that has ended can
     // still be finishing the connection it was carrying, and that event must not count against the next
     // session. Events from an earlier session are ignored rather than raced.
-    int _tunnel;
+    int _session;
     // Keyed by connection, not a running sum: an ending whose opening was never logged must not take the
     // count below zero.
     readonly Dictionary<string, int> _open = new();
@@ -55,11 +55,11 @@ sealed class TunnelActivity
     /// </summary>
     internal ILoggerFactory Attempt()
     {
-        int tunnel;
+        int session;
         // A new attempt starts from no open and no carried connections, and the incremented number
         // lets events from older attempts be recognised.
-        lock (_gate) { tunnel = ++_tunnel; _open.Clear(); _count = 0; _carried = 0; }
-        return new Notes(this, tunnel);
+        lock (_gate) { session = ++_session; _open.Clear(); _count = 0; _carried = 0; }
+        return new Notes(this, session);
     }
 
     internal void Connected()
@@ -70,14 +70,14 @@ sealed class TunnelActivity
     }
 
     /// <remarks>
-    /// Bumping the tunnel first is what keeps the forwarder of the session being thrown away from counting
+    /// Bumping the session number first is what keeps the forwarder of the session being thrown away from counting
     /// against the next one: its connections are still ending.
     /// </remarks>
     internal void Ended(bool dropped)
     {
         lock (_gate)
         {
-            _tunnel++;
+            _session++;
             // Connections still open when the session ends were in use until now.
             if (_count > 0)
                 _lastUsed = _now();
@@ -101,13 +101,13 @@ sealed class TunnelActivity
         Changed?.Invoke();
     }
 
-    void Opened(int tunnel, string connection)
+    void Opened(int session, string connection)
     {
         lock (_gate)
         {
             // An event from an earlier attempt's forwarder is dropped, so a session that was
             // thrown away cannot change the numbers of the current one.
-            if (tunnel != _tunnel)
+            if (session != _session)
                 return;
             // A connection key can repeat while still open, so each key holds a count; two
             // openings then one ending leave the key at 1 and the total at 1.
@@ -119,11 +119,11 @@ sealed class TunnelActivity
         Changed?.Invoke();
     }
 
-    void Ended(int tunnel, string connection)
+    void Ended(int session, string connection)
     {
         lock (_gate)
         {
-            if (tunnel != _tunnel)
+            if (session != _session)
                 return;
             // Only endings matched to a logged opening lower the count.
             if (_open.TryGetValue(connection, out var open))
@@ -155,7 +155,7 @@ sealed class TunnelActivity
             new EventId(0, name), [new("SourceEndPoint", source), new("TargetEndPoint", target)],
             null, (_, _) => name);
 
-    sealed class Notes(TunnelActivity activity, int tunnel) : ILoggerFactory, IDisposable, ILogger
+    sealed class Notes(TunnelActivity activity, int session) : ILoggerFactory, IDisposable, ILogger
     {
         public ILogger CreateLogger(string _) => this;
         public void AddProvider(ILoggerProvider _) { }
@@ -175,12 +175,12 @@ sealed class TunnelActivity
             switch (eventId.Name)
             {
                 case "ForwardConnection":
-                    activity.Opened(tunnel, Connection(state));
+                    activity.Opened(session, Connection(state));
                     break;
                 case "ForwardConnectionClosed":
                 case "ForwardConnectionAborted":
                 case "ForwardConnectionFailed":
-                    activity.Ended(tunnel, Connection(state));
+                    activity.Ended(session, Connection(state));
                     break;
             }
             SeenForTest?.Invoke(logLevel, eventId.Name!);
