@@ -37,7 +37,7 @@ internal static class UpdateChecker
     /// <summary>At most one check in flight, and at most one per process in any case.</summary>
     private static int _started;
     /// <summary>
-    /// Shared by the background loop and the About button. 1 while either holds it.
+    /// Shared by the background loop and the menu's update item. 1 while either holds it.
     /// </summary>
     private static int _running;
 
@@ -65,13 +65,13 @@ internal static class UpdateChecker
     /// <summary>A failed apply, held only until it is reported. Taken once.</summary>
     private static string _failureToReport;
 
-    /// <summary>The Updater's log on disk, for the About page to disclose.</summary>
+    /// <summary>The Updater's log on disk, for the update messages to disclose.</summary>
     internal static string UpdaterLogPath =>
         Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
                      "telmerioUpdate", "telmerioUpdate.log");
 
     /// <summary>
-    /// Whether anything is checking, for the About page.
+    /// Whether anything is checking, for the menu and the title bar.
     ///
     /// <para>
     /// The button is not the only caller: startup runs a check too.
@@ -120,7 +120,7 @@ internal static class UpdateChecker
     internal static bool ApplyFailedFor(string version) =>
         string.Equals(UpdateRecord.Current.Failed, version, StringComparison.OrdinalIgnoreCase);
 
-    /// <summary>Whether the update panel may offer INSTALL: something worth installing, fine on both counts.</summary>
+    /// <summary>Whether the menu and the title bar may offer to install: something worth installing, fine on both counts.</summary>
     internal static bool CanInstall([NotNullWhen(true)] StagedUpdate staged) =>
         staged != null && !staged.Declined && !ApplyFailedFor(staged.Version);
 
@@ -199,7 +199,7 @@ internal static class UpdateChecker
     /// <summary>One background pass. False when the check failed or was refused, which ends the periodic checks.</summary>
     private static bool RunBackgroundCheck()
     {
-        // A check already in flight, such as one from the About button, makes this pass a no-op
+        // A check already in flight, such as one from the menu's update item, makes this pass a no-op
         // that still reports success, so the loop just waits for the next interval.
         if (Interlocked.Exchange(ref _running, 1) != 0) return true;
 
@@ -233,7 +233,7 @@ internal static class UpdateChecker
         return exit.HasValue && exit != ExitRefused;
     }
 
-    /// <summary>An on-demand check, for the About page's button.</summary>
+    /// <summary>An on-demand check, for the menu's update item.</summary>
     internal static async Task<UpdateCheckResult> CheckNowAsync()
     {
         // Never two in flight.
@@ -385,7 +385,7 @@ internal static class UpdateChecker
         finally
         {
             // Cleared on every path, including a start that fails or a wait that throws, so the
-            // About page never shows a stale download.
+            // menu and the title bar never show a stale download.
             Volatile.Write(ref _downloading, null);
         }
     }
