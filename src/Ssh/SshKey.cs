@@ -81,7 +81,7 @@ internal sealed class SshKey
 			.String(comment);
 		// The private section must be a multiple of 8 bytes; pad bytes run 1, 2, 3 so a reader can
 		// verify them, e.g. a 93-byte body gets 1, 2, 3.
-		var pad = (byte)1;
+		byte pad = 1;
 		while (body.Length % 8 != 0) body.Byte(pad++); // padding counts 1, 2, 3, ...
 
 		var file = new SshWriter().Raw("openssh-key-v1\0"u8)
