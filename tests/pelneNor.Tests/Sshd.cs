@@ -66,7 +66,7 @@ internal sealed class Sshd : IDisposable
         return port;
     }
 
-    static void Run(string file, string args)
+    internal static void Run(string file, string args)
     {
         using var p = Process.Start(new ProcessStartInfo(file, args) { UseShellExecute = false })!;
         p.WaitForExit();

@@ -86,7 +86,7 @@ public class TunnelTests : IDisposable
     {
         string key = Path.Combine(_folder, "key-" + entry.Id);
         File.WriteAllText(key, entry.PrivateKey);
-        Process.Start(new ProcessStartInfo("chmod", $"600 {key}") { UseShellExecute = false })!.WaitForExit();
+        Sshd.Run("chmod", $"600 {key}");
         using var ssh = Process.Start(new ProcessStartInfo("ssh",
             $"-F /dev/null -i {key} -p {sshPort} -o BatchMode=yes -o StrictHostKeyChecking=no -o UserKnownHostsFile=/dev/null {options} {Environment.UserName}@127.0.0.1 {command}")
             { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true })!;
@@ -169,7 +169,7 @@ public class TunnelTests : IDisposable
         var (entry, authorized) = Made(Direction.Forward, local, echo, 0, server: "behind");
         // The way in has a key of its own, not limited to the tunnel's one port.
         string jumpKey = Path.Combine(_folder, "jump");
-        Process.Start(new ProcessStartInfo("ssh-keygen", $"-q -t ed25519 -N \"\" -f {jumpKey}") { UseShellExecute = false })!.WaitForExit();
+        Sshd.Run("ssh-keygen", $"-q -t ed25519 -N \"\" -f {jumpKey}");
         var sshd = Server(authorized, File.ReadAllText(jumpKey + ".pub").Trim());
         string config = Path.Combine(_folder, "ssh_config");
         File.WriteAllText(config,
